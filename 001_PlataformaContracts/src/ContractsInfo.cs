@@ -1,0 +1,8 @@
+namespace Plataforma.Contracts;
+
+/// <summary>Assembly metadata for the shared Slice-0 contracts.</summary>
+public static class ContractsInfo
+{
+    /// <summary>The logical assembly name.</summary>
+    public const string AssemblyName = "Plataforma.Contracts";
+}

@@ -1,0 +1,12 @@
+namespace Plataforma.Contracts.Launcher;
+
+
+
+
+/// <summary>
+/// Resultado de leitura de um frame IPC. Quando <see cref="Status"/> é
+/// <see cref="IpcReadStatus.Ok"/>, <see cref="Body"/> contém os bytes do corpo
+/// (tipicamente JSON UTF-8; desserialização fica a cargo do consumidor com
+/// opções apropriadas). Caso contrário, <see cref="Body"/> é null.
+/// </summary>
+public readonly record struct IpcReadResult(IpcReadStatus Status, byte[]? Body);

@@ -1,0 +1,3 @@
+namespace Plataforma.Contracts.Releases;
+
+public sealed record BeginUploadRequest(string Version);

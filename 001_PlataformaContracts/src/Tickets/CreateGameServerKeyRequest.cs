@@ -1,0 +1,3 @@
+namespace Plataforma.Contracts.Tickets;
+
+public sealed record CreateGameServerKeyRequest(string Name);
