@@ -1,0 +1,25 @@
+// Llamadas públicas de 001 y 004 que el launcher no hace: direcciones de servidor, el evento de
+// borrado de cuentas, las claves de revocación y las claves de una subida incremental.
+using Plataforma.Contracts.Catalog;
+using Plataforma.Contracts.Deletion;
+using Plataforma.Contracts.Revocation;
+using Plataforma.Updates;
+
+foreach (string address in new[] { "play.example.com:7777", "[fd00::1]:443", "sin-puerto" })
+{
+    Console.WriteLine($"ServerAddress.IsValid({address}) = {ServerAddress.IsValid(address)}");
+}
+
+var fields = UserDeletionStream.Format(Guid.NewGuid(), DateTimeOffset.UtcNow);
+Console.WriteLine($"{UserDeletionStream.DefaultName}: {string.Join(", ", fields)}");
+bool parsed = UserDeletionStream.TryParse(fields, out Guid userId, out DateTimeOffset at);
+Console.WriteLine($"TryParse = {parsed}: {userId} at {at:O}");
+
+Console.WriteLine(RevocationKeys.Authorization("abc"));
+Console.WriteLine(RevocationKeys.User("user-1"));
+Console.WriteLine($"ParseRevokedAt(\"1700000000\") = {RevocationKeys.ParseRevokedAt("1700000000")}, ParseRevokedAt(\"x\") = {RevocationKeys.ParseRevokedAt("x")}");
+
+string uploadId = Guid.NewGuid().ToString("N");
+Console.WriteLine(BuildStorageKeys.UploadManifest("demo-game", uploadId));
+Console.WriteLine(BuildStorageKeys.UploadSignature("demo-game", uploadId));
+Console.WriteLine(BuildStorageKeys.UploadChunk("demo-game", uploadId, new string('a', 64)));
