@@ -58,7 +58,7 @@ internal sealed class LauncherHost : IDisposable
         // same policy and the 20-second timeout.
         OidcDiscovery discovery = new(_identityHttp, options);
         TokenManager tokenManager = new(_identityHttp, discovery, new DpapiTokenStore());
-        Auth = new AuthService(_identityHttp, discovery, Browser, tokenManager, options);
+        Auth = new AuthService(_identityHttp, discovery, Browser, tokenManager, options, TimeProvider.System);
 
         // The token handler runs first and the policy handler sits inside it, so an authenticated
         // request still passes the same policy check as the anonymous ones.

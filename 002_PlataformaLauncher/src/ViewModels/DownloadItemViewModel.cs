@@ -61,7 +61,7 @@ public sealed partial class DownloadItemViewModel : ViewModelBase
     /// reads as a half‑empty stall.</summary>
     public double Progress => Job.State == JobState.Completed ? 100.0 : (Job.Progress?.Fraction ?? 0.0) * 100.0;
 
-    /// <summary>True while there is no measurable fill yet (resolving, queued, or writing), so the
+    /// <summary>True while there is no measurable fill yet (preparing, queued, or applying), so the
     /// bar pulses instead of reading as a stall.</summary>
     public bool IsIndeterminate => Job.IsActive && ProgressText.IsIndeterminate(Job);
 

@@ -187,7 +187,7 @@ public sealed partial class LibraryViewModel : ViewModelBase, IDisposable
 
             Catalog.Clear();
             foreach (Plataforma.Contracts.Catalog.GameSummaryDto game in games.Where(g =>
-                         g.AccessPolicy == Plataforma.Contracts.Catalog.AccessPolicy.Public && !owned.Contains(g.Slug)))
+                         g.AccessPolicy == Plataforma.Contracts.Catalog.AccessPolicy.Free && !owned.Contains(g.Slug)))
             {
                 CatalogItemViewModel item = new(game, AddToLibraryAsync);
                 Catalog.Add(item);

@@ -228,15 +228,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     () => { _games.Update(card.Slug, card.Title); return Task.CompletedTask; });
                 break;
 
-            // This guarded case must stay above the plain Installed case; otherwise play links
+            // This guarded case must stay above the plain Ready case; otherwise play links
             // would only show the already-installed notice.
-            case GameStatus.Installed when request.Action == ProtocolAction.Play:
+            case GameStatus.Ready when request.Action == ProtocolAction.Launch:
                 // Lanzarlo no cambia nada en el equipo: se lanza directamente, sin preguntar.
                 card.PrimaryActionCommand.Execute(null);
                 break;
 
-            case GameStatus.Installed:
-            case GameStatus.Running:
+            case GameStatus.Ready:
+            case GameStatus.Playing:
                 // Pedían «actualizar» o «instalar» algo que ya está al día: no hay nada que hacer.
                 Notice = Strings.Format(Strings.GameAlreadyInstalled, card.Title);
                 break;
@@ -360,7 +360,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Events with no slug, and slugs not started from a play link, are ignored.
         if (slug is { Length: > 0 } && _launchAfterInstall.Contains(slug))
         {
-            if (_games.GetStatus(slug) == GameStatus.Installed)
+            if (_games.GetStatus(slug) == GameStatus.Ready)
             {
                 _launchAfterInstall.Remove(slug);
                 if (_library?.Find(slug) is { } card)

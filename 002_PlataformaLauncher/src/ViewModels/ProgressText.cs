@@ -32,9 +32,9 @@ internal static class ProgressText
 
         TransferProgress? progress = job.Progress;
         var segments = new List<string>();
-        // No progress at all reads as Resolving, so a job that has just started says it is
+        // No progress at all reads as Preparing, so a job that has just started says it is
         // preparing.
-        TransferPhase phase = progress?.Phase ?? TransferPhase.Resolving;
+        TransferPhase phase = progress?.Phase ?? TransferPhase.Preparing;
 
         // Paused replaces the phase verb but keeps the percentage below. For example, a job paused
         // at half reads "Paused · 50%".
@@ -42,15 +42,15 @@ internal static class ProgressText
             ? Strings.GamePaused
             : phase switch
             {
-                TransferPhase.Resolving => Strings.PhasePreparing,
+                TransferPhase.Preparing => Strings.PhasePreparing,
                 TransferPhase.Downloading => Strings.PhaseDownloading,
-                TransferPhase.Repairing => Strings.PhaseBuilding,
-                TransferPhase.Writing => Strings.PhaseApplying,
+                TransferPhase.Building => Strings.PhaseBuilding,
+                TransferPhase.Applying => Strings.PhaseApplying,
                 TransferPhase.Verifying => Strings.PhaseVerifying,
                 _ => Strings.PhaseApplying
             });
 
-        // Only downloading and verifying count bytes against a total. Repairing and writing show
+        // Only downloading and verifying count bytes against a total. Building and applying show
         // the verb alone, as does any phase whose total is zero or unknown.
         bool haveMeasurableProgress = progress is { BytesTotal: > 0 } && phase is TransferPhase.Downloading or TransferPhase.Verifying;
         if (haveMeasurableProgress)
@@ -76,7 +76,7 @@ internal static class ProgressText
 
     /// <summary>
     ///     Whether a row should draw no fill yet — queued, no known total, or a phase with no measurable
-    ///     bytes (resolving or writing) — so the bar pulses instead of counting what it cannot see.
+    ///     bytes (preparing or applying) — so the bar pulses instead of counting what it cannot see.
     /// </summary>
     public static bool IsIndeterminate(DownloadJob job)
     {
@@ -86,8 +86,8 @@ internal static class ProgressText
         if (awaitingOutput)
             return true;
 
-        // Progress is non-null here because the check above returned for a null value. Repairing
+        // Progress is non-null here because the check above returned for a null value. Building
         // counts as determinate here even though the text shows no percentage for it.
-        return job.Progress.Phase is TransferPhase.Resolving or TransferPhase.Writing;
+        return job.Progress.Phase is TransferPhase.Preparing or TransferPhase.Applying;
     }
 }

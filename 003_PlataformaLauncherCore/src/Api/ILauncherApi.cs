@@ -14,12 +14,12 @@ public interface ILauncherApi
     /// <summary>
     /// An empty library comes back as an empty list, never null.
     /// </summary>
-    Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken);
-    Task<IReadOnlyList<GameSummaryDto>> GetGamesAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<GameSummaryDto>> GetGamesAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// The slug is placed in the path; a 401 surfaces as SessionExpiredException.
     /// </summary>
-    Task AddToLibraryAsync(string slug, CancellationToken cancellationToken);
+    Task AddToLibraryAsync(string slug, CancellationToken cancellationToken = default);
 
     /// <summary>El estado del launcher en su canal. No es un instalador: no hay descarga.</summary>
     Task<LauncherStatusDto> GetLauncherStatusAsync(string channel, string version, CancellationToken cancellationToken);

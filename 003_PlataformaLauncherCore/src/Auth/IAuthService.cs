@@ -16,8 +16,8 @@ public interface IAuthService
     Task<UserInfo> SignInAsync(CancellationToken cancellationToken);
 
     /// <summary>
-    /// Restaura la sesión guardada (refresh con backoff). Lanza <see cref="SessionExpiredException" />
-    /// (y borra tokens) si el login hay que repetirlo.
+    /// Restaura la sesión guardada. Devuelve <see langword="null" /> (y borra el token) si no hay
+    /// ninguna o Identity la rechaza; un fallo de red se propaga y el token se conserva.
     /// </summary>
     Task<UserInfo?> TryRestoreSessionAsync(CancellationToken cancellationToken);
 

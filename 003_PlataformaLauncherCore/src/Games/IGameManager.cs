@@ -29,13 +29,13 @@ public interface IGameManager : IAsyncDisposable
     GameStatus GetStatus(string slug);
 
     /// <summary>El trabajo activo de un juego, o null si no hay ninguno.</summary>
-    DownloadJob ActiveJob(string slug);
+    DownloadJob? ActiveJob(string slug);
 
     /// <summary>El último trabajo de un juego, activo o no. Es lo que la vista muestra cuando hay error.</summary>
-    DownloadJob LastJob(string slug);
+    DownloadJob? LastJob(string slug);
 
     /// <summary>Lo que el último traslado dejó asentado, o null si el juego no está instalado.</summary>
-    InstalledGame InstalledGameFor(string slug);
+    InstalledGame? InstalledGameFor(string slug);
 
     /// <summary>
     /// La carpeta de instalación del juego, o null si no está instalado.
@@ -44,7 +44,7 @@ public interface IGameManager : IAsyncDisposable
     /// Va de la mano con <see cref="InstalledGameFor"/>: éste da el <c>buildId</c>
     /// activo y aquí la raíz donde viven el estado y las carpetas por build.
     /// </remarks>
-    string FolderOf(string slug);
+    string? FolderOf(string slug);
 
     /// <summary>Vuelve a mirar cada juego contra las carpetas: se usa cuando la pantalla entra en foco.</summary>
     void Refresh();
@@ -52,7 +52,7 @@ public interface IGameManager : IAsyncDisposable
     /// <summary>
     /// Revisa qué juegos de la biblioteca tienen versión distinta a la instalada.
     /// </summary>
-    Task CheckUpdatesAsync(CancellationToken cancellationToken);
+    Task CheckUpdatesAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Instala un juego. El trabajo se devuelve ya agregado a la lista.</summary>
     DownloadJob Install(string slug, string title);

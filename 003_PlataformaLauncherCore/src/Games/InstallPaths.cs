@@ -18,7 +18,7 @@ public static class InstallPaths
 
     /// <summary>Where games land when the user has not chosen: <c>%LocalAppData%\Plataforma\Games</c>.</summary>
     public static string DefaultRoot() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "Plataforma", "Games");
 
     /// <summary>

@@ -60,7 +60,7 @@ internal static class LocalChunkIndex
       cancellationToken.ThrowIfCancellationRequested();
       // Links are not checked here because the file is only read; whatever it yields is hashed
       // again after download.
-      string path = InstallPaths.Resolve(folder, file.Path, checkLinks: false);
+      string path = InstallPaths.Resolve(folder, file.Path);
       try
       {
         // A size that differs from the manifest means the file changed since install, so its

@@ -6,9 +6,9 @@ namespace Plataforma.Launcher.Core.Settings;
 public interface ISettingsStore
 {
     /// <summary>
-    /// Devuelve las preferencias guardadas o <see langword="null"/> si no hay nada guardado.
+    /// Devuelve las preferencias guardadas o las predeterminadas si no hay nada guardado.
     /// </summary>
-    LauncherSettings? Load();
+    LauncherSettings Load();
 
     /// <summary>
     /// Persiste las preferencias.

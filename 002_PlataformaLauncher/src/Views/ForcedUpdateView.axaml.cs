@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Plataforma.Launcher.Views;
+
+public partial class ForcedUpdateView : UserControl
+{
+    public ForcedUpdateView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,85 @@
+using Plataforma.Contracts.Catalog;
+using Plataforma.Contracts.Launcher;
+using Plataforma.Contracts.Library;
+using Plataforma.Contracts.Releases;
+using Plataforma.Contracts.Tickets;
+using Plataforma.Launcher.Core;
+using Plataforma.Launcher.Core.Api;
+using Plataforma.Launcher.Core.Updates;
+
+namespace Plataforma.Tests.CoreRest;
+
+public sealed class SelfUpdateTests
+{
+    [Fact]
+    public async Task StatusBelowMinimumMarksUpdateRequired()
+    {
+        var api = new Api(new LauncherStatusDto("2.0.0", "1.5.0", true));
+        var service = new SelfUpdateService(new Client(installed: false), api, new LauncherOptions(), () => "beta");
+        var changes = 0;
+        service.Changed += () => changes++;
+
+        await service.RefreshStatusAsync(default);
+
+        Assert.Equal(("beta", "1.0.0"), api.Asked);
+        Assert.Equal((true, "1.5.0", "2.0.0", 1), (service.UpdateRequired, service.MinSupported, service.AvailableVersion, changes));
+        await service.RunAsync(default);
+        Assert.Equal(UpdateState.Unavailable, service.State);
+    }
+
+    [Fact]
+    public async Task RunDownloadsWithProgressUntilReadyAndApplies()
+    {
+        var client = new Client(installed: true);
+        var service = new SelfUpdateService(client, new Api(null!), new LauncherOptions(), () => "stable");
+        var seen = new List<(UpdateState, int)>();
+        service.Changed += () => seen.Add((service.State, service.DownloadProgress));
+
+        await service.RunAsync(new CancellationTokenSource(5000).Token);
+        service.ApplyAndRestart();
+
+        Assert.Equal([(UpdateState.Checking, 0), (UpdateState.Downloading, 0), (UpdateState.Downloading, 50),
+            (UpdateState.Downloading, 100), (UpdateState.ReadyToApply, 100)], seen);
+        Assert.True(service.IsReadyToApply);
+        Assert.Equal("1.1.0", service.AvailableVersion);
+        Assert.Equal("1.1.0", client.Applied?.Version);
+    }
+
+    private sealed class Client(bool installed) : IUpdateClient
+    {
+        public PendingUpdate? Applied { get; private set; }
+
+        public bool IsInstalled => installed;
+
+        public string CurrentVersion => "1.0.0";
+
+        public Task<PendingUpdate?> CheckAsync(string channel, CancellationToken cancellationToken) =>
+            Task.FromResult<PendingUpdate?>(new PendingUpdate("1.1.0", channel));
+
+        public Task DownloadAsync(PendingUpdate update, Action<int> progress, CancellationToken cancellationToken)
+        {
+            progress(50);
+            progress(100);
+            return Task.CompletedTask;
+        }
+
+        public void ApplyAndRestart(PendingUpdate update) => Applied = update;
+    }
+
+    private sealed class Api(LauncherStatusDto status) : ILauncherApi
+    {
+        public (string, string)? Asked { get; private set; }
+
+        public Task<LauncherStatusDto> GetLauncherStatusAsync(string channel, string version, CancellationToken cancellationToken)
+        {
+            Asked = (channel, version);
+            return Task.FromResult(status);
+        }
+
+        public Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<IReadOnlyList<GameSummaryDto>> GetGamesAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task AddToLibraryAsync(string slug, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<ChannelReleaseDto> GetChannelReleaseAsync(string slug, string channel, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<IssuedTicketDto> RequestTicketAsync(string slug, string serverAddress, string channel, CancellationToken cancellationToken) => throw new NotSupportedException();
+    }
+}
