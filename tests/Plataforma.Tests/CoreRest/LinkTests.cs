@@ -13,7 +13,7 @@ public sealed class LinkTests
     [InlineData("plataforma://install/My_Game", null, null)]
     [InlineData("plataforma://install/a/b", null, null)]
     [InlineData("plataforma://delete/my-game", null, null)]
-    public void ParsesLinks(string url, ProtocolAction? action, string? slug)
+    public void Parses_links(string url, ProtocolAction? action, string? slug)
     {
         var handler = new ProtocolHandler("plataforma");
 
@@ -23,7 +23,7 @@ public sealed class LinkTests
     }
 
     [Fact]
-    public void RegistrarWritesOnceAndUnregisters()
+    public void Registrar_writes_once_and_unregisters()
     {
         var store = new DictionaryRegistry();
         var registrar = new ProtocolRegistrar(store, "plataforma");
@@ -41,7 +41,7 @@ public sealed class LinkTests
     }
 
     [Fact]
-    public async Task SecondInstanceForwardsArgsToFirst()
+    public async Task Second_instance_forwards_args_to_first()
     {
         var dir = Directory.CreateTempSubdirectory("corerest-").FullName;
         var name = "plat-test-" + Guid.NewGuid().ToString("N")[..8];

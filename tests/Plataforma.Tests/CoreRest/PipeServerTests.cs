@@ -11,7 +11,7 @@ namespace Plataforma.Tests.CoreRest;
 public sealed class PipeServerTests
 {
     [Fact]
-    public async Task ServesHelloUserTicketErrorsAndEvents()
+    public async Task Serves_hello_user_ticket_errors_and_events()
     {
         var name = "plat-" + Guid.NewGuid().ToString("N");
         var backend = new Backend();

@@ -12,7 +12,7 @@ namespace Plataforma.Tests.CoreRest;
 public sealed class SelfUpdateTests
 {
     [Fact]
-    public async Task StatusBelowMinimumMarksUpdateRequired()
+    public async Task Status_below_minimum_marks_update_required()
     {
         var api = new Api(new LauncherStatusDto("2.0.0", "1.5.0", true));
         var service = new SelfUpdateService(new Client(installed: false), api, new LauncherOptions(), () => "beta");
@@ -28,7 +28,7 @@ public sealed class SelfUpdateTests
     }
 
     [Fact]
-    public async Task RunDownloadsWithProgressUntilReadyAndApplies()
+    public async Task Run_downloads_with_progress_until_ready_and_applies()
     {
         var client = new Client(installed: true);
         var service = new SelfUpdateService(client, new Api(null!), new LauncherOptions(), () => "stable");

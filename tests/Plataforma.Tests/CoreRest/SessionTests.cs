@@ -15,7 +15,7 @@ public sealed class SessionTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public async Task RestoresFromStoredTokenAndRefusedRefreshEndsSession()
+    public async Task Restores_from_stored_token_and_refused_refresh_ends_session()
     {
         var store = new DpapiTokenStore(_dir);
         await store.SaveRefreshTokenAsync("r1", default);
@@ -43,7 +43,7 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
-    public async Task AuthenticatedHandlerRetriesOnceAfter401()
+    public async Task Authenticated_handler_retries_once_after_401()
     {
         var identity = new FakeIdentity(form => form["refresh_token"] == "r1"
             ? Json(HttpStatusCode.OK, """{"access_token":"a2","expires_in":3600}""")
@@ -69,7 +69,7 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
-    public async Task PolicyHandlerRefusesPlainHttpToPublicHost()
+    public async Task Policy_handler_refuses_plain_http_to_public_host()
     {
         var calls = 0;
         var policy = LauncherHttpPolicy.FromOptions(new LauncherOptions { ApprovedInternalHosts = ["build01"] });
