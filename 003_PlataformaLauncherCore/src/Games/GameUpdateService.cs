@@ -19,10 +19,14 @@ public sealed class GameUpdateService(GameInstaller installer, InstallRegistry r
     /// <summary>La versión nueva de un juego, o null si está al día.</summary>
     public string? AvailableFor(string slug)
     {
+        string? version;
         lock (_lock)
         {
-            return _available.GetValueOrDefault(slug);
+            version = _available.GetValueOrDefault(slug);
         }
+
+        // A game installed again since the check may already be at that version.
+        return version is not null && InstalledGame.Load(registry.FolderFor(slug))?.Version != version ? version : null;
     }
 
     public async Task CheckAsync(CancellationToken cancellationToken)

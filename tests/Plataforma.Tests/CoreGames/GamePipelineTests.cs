@@ -86,12 +86,18 @@ public sealed class GamePipelineTests
         var outside = Directory.CreateDirectory(Path.Combine(h.Root, "outside")).FullName;
         File.WriteAllText(Path.Combine(outside, "keep.txt"), "k");
         Directory.CreateSymbolicLink(Path.Combine(h.Folder, "link"), outside);
+        h.Publish("2.0.0", V2());
+        await h.Games.CheckUpdatesAsync(CancellationToken.None);
 
         await h.Games.UninstallAsync(Slug);
 
         Assert.False(Directory.Exists(h.Folder));
         Assert.True(File.Exists(Path.Combine(outside, "keep.txt")));
         Assert.Equal(GameStatus.NotInstalled, h.Games.GetStatus(Slug));
+
+        // The update found before the uninstall is not offered once the game is installed again at that version.
+        await h.RunAsync(h.Games.Install(Slug, "Demo"));
+        Assert.Equal(GameStatus.Ready, h.Games.GetStatus(Slug));
     }
 
     [Fact]
