@@ -38,7 +38,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     {
         _settings = settings;
         _close = close;
-        LauncherSettings saved = settings.Load() ?? new LauncherSettings();
+        LauncherSettings saved = settings.Load();
         // Fields are set directly so that loading does not save the beta flag back.
         _betaChannel = saved.BetaChannel;
         // Same order InstallRegistry reads them: saved setting, then options, then the default.
@@ -57,7 +57,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     partial void OnBetaChannelChanged(bool value)
     {
-        LauncherSettings current = _settings.Load() ?? new LauncherSettings();
+        LauncherSettings current = _settings.Load();
         current.BetaChannel = value;
         Save(current);
     }
@@ -74,7 +74,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         }
 
         ParallelDownloads = GamesOptions.ClampParallel(ParallelDownloads);
-        LauncherSettings current = _settings.Load() ?? new LauncherSettings();
+        LauncherSettings current = _settings.Load();
         current.InstallRoot = Path.GetFullPath(InstallFolder);
         current.ParallelDownloads = ParallelDownloads;
         if (Save(current))

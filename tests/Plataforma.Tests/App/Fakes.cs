@@ -107,7 +107,7 @@ internal sealed class FakeSettings : ISettingsStore
 {
     public LauncherSettings? Saved { get; private set; }
     public int Saves { get; private set; }
-    public LauncherSettings? Load() => Saved ?? new LauncherSettings();
+    public LauncherSettings Load() => Saved ?? new LauncherSettings();
     public void Save(LauncherSettings settings) { Saved = settings; Saves++; }
 }
 
