@@ -73,10 +73,20 @@ internal sealed class FakeApi : ILauncherApi
     public Task AddToLibraryAsync(string slug, CancellationToken cancellationToken = default) =>
         Run(() => { Library.Add(Games.Single(g => g.Slug == slug)); return true; });
 
-    public Task<LauncherStatusDto> GetLauncherStatusAsync(string channel, string version, CancellationToken cancellationToken) =>
-        throw new NotSupportedException();
+    /// <summary>The launcher status answered, and the channel and version it was asked for.</summary>
+    public LauncherStatusDto? Status { get; set; }
+    public (string Channel, string Version)? AskedStatus { get; private set; }
+    /// <summary>The release every channel answers.</summary>
+    public ChannelReleaseDto? Release { get; set; }
+
+    public Task<LauncherStatusDto> GetLauncherStatusAsync(string channel, string version, CancellationToken cancellationToken)
+    {
+        AskedStatus = (channel, version);
+        return Task.FromResult(Status!);
+    }
+
     public Task<ChannelReleaseDto> GetChannelReleaseAsync(string slug, string channel, CancellationToken cancellationToken) =>
-        throw new NotSupportedException();
+        Task.FromResult(Release!);
     public Task<IssuedTicketDto> RequestTicketAsync(string slug, string serverAddress, string channel, CancellationToken cancellationToken) =>
         throw new NotSupportedException();
 

@@ -2,16 +2,12 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using Plataforma.Contracts.Catalog;
 using Plataforma.Contracts.Launcher;
-using Plataforma.Contracts.Library;
 using Plataforma.Contracts.Net;
-using Plataforma.Contracts.Releases;
-using Plataforma.Contracts.Tickets;
 using Plataforma.Launcher.Core;
-using Plataforma.Launcher.Core.Api;
 using Plataforma.Launcher.Core.Games;
 using Plataforma.Launcher.Core.Settings;
+using Plataforma.Tests.App;
 using Plataforma.Updates;
 using Plataforma.Updates.Chunking;
 using Plataforma.Updates.Manifest;
@@ -39,7 +35,7 @@ internal sealed class GameHarness : IAsyncDisposable
         var settings = new JsonSettingsStore(Root);
         settings.Save(new LauncherSettings { ParallelDownloads = parallel });
         var registry = new InstallRegistry(Root, options, settings);
-        var api = new FakeApi(this);
+        var api = Api;
         var installer = new GameInstaller(api, new HttpClient(new Store(this)), new TrustedManifestKeys(options.TrustedManifestKeys),
             options.Games, TimeProvider.System, null, step => { if (step == CutAt) throw CutInUse ? new IOException(step) : new InvalidOperationException(step); },
             HttpPolicy.Strict);
@@ -54,7 +50,7 @@ internal sealed class GameHarness : IAsyncDisposable
     public GameManager Games { get; }
     public ConcurrentDictionary<string, byte[]> Blobs { get; } = new();
     public ConcurrentQueue<string> Requests { get; } = new();
-    public ChannelReleaseDto? Release { get; set; }
+    public FakeApi Api { get; } = new();
     public string? CutAt { get; set; }
     public bool CutInUse { get; set; }
     public Func<CancellationToken, Task>? ChunkGate { get; set; }
@@ -89,7 +85,7 @@ internal sealed class GameHarness : IAsyncDisposable
         json = Encoding.UTF8.GetBytes((afterSigning ?? (text => text))(Encoding.UTF8.GetString(json)));
         Blobs[BuildStorageKeys.Manifest(Slug, version)] = json;
         Blobs[BuildStorageKeys.Signature(Slug, version)] = Encoding.UTF8.GetBytes(signature);
-        Release = new(version, 1, Base + BuildStorageKeys.Manifest(Slug, version), Base + BuildStorageKeys.Signature(Slug, version),
+        Api.Release = new(version, 1, Base + BuildStorageKeys.Manifest(Slug, version), Base + BuildStorageKeys.Signature(Slug, version),
             files.Values.Sum(bytes => (long)bytes.Length), Convert.ToHexStringLower(SHA256.HashData(json)));
         return manifest;
     }
@@ -143,19 +139,5 @@ internal sealed class GameHarness : IAsyncDisposable
                 ? new(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }
                 : new(HttpStatusCode.NotFound);
         }
-    }
-
-    private sealed class FakeApi(GameHarness harness) : ILauncherApi
-    {
-        public Task<ChannelReleaseDto> GetChannelReleaseAsync(string slug, string channel, CancellationToken cancellationToken) =>
-            Task.FromResult(harness.Release!);
-
-        public Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<IReadOnlyList<GameSummaryDto>> GetGamesAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task AddToLibraryAsync(string slug, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<LauncherStatusDto> GetLauncherStatusAsync(string channel, string version, CancellationToken cancellationToken) =>
-            throw new NotSupportedException();
-        public Task<IssuedTicketDto> RequestTicketAsync(string slug, string serverAddress, string channel, CancellationToken cancellationToken) =>
-            throw new NotSupportedException();
     }
 }

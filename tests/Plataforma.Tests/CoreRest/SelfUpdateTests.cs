@@ -1,11 +1,7 @@
-using Plataforma.Contracts.Catalog;
 using Plataforma.Contracts.Launcher;
-using Plataforma.Contracts.Library;
-using Plataforma.Contracts.Releases;
-using Plataforma.Contracts.Tickets;
 using Plataforma.Launcher.Core;
-using Plataforma.Launcher.Core.Api;
 using Plataforma.Launcher.Core.Updates;
+using Plataforma.Tests.App;
 
 namespace Plataforma.Tests.CoreRest;
 
@@ -14,14 +10,14 @@ public sealed class SelfUpdateTests
     [Fact]
     public async Task Status_below_minimum_marks_update_required()
     {
-        var api = new Api(new LauncherStatusDto("2.0.0", "1.5.0", true));
+        var api = new FakeApi { Status = new LauncherStatusDto("2.0.0", "1.5.0", true) };
         var service = new SelfUpdateService(new Client(installed: false), api, new LauncherOptions(), () => "beta");
         var changes = 0;
         service.Changed += () => changes++;
 
         await service.RefreshStatusAsync(default);
 
-        Assert.Equal(("beta", "1.0.0"), api.Asked);
+        Assert.Equal(("beta", "1.0.0"), api.AskedStatus);
         Assert.Equal((true, "1.5.0", "2.0.0", 1), (service.UpdateRequired, service.MinSupported, service.AvailableVersion, changes));
         await service.RunAsync(default);
         Assert.Equal(UpdateState.Unavailable, service.State);
@@ -31,7 +27,7 @@ public sealed class SelfUpdateTests
     public async Task Run_downloads_with_progress_until_ready_and_applies()
     {
         var client = new Client(installed: true);
-        var service = new SelfUpdateService(client, new Api(null!), new LauncherOptions(), () => "stable");
+        var service = new SelfUpdateService(client, new FakeApi(), new LauncherOptions(), () => "stable");
         var seen = new List<(UpdateState, int)>();
         service.Changed += () => seen.Add((service.State, service.DownloadProgress));
 
@@ -64,22 +60,5 @@ public sealed class SelfUpdateTests
         }
 
         public void ApplyAndRestart(PendingUpdate update) => Applied = update;
-    }
-
-    private sealed class Api(LauncherStatusDto status) : ILauncherApi
-    {
-        public (string, string)? Asked { get; private set; }
-
-        public Task<LauncherStatusDto> GetLauncherStatusAsync(string channel, string version, CancellationToken cancellationToken)
-        {
-            Asked = (channel, version);
-            return Task.FromResult(status);
-        }
-
-        public Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<IReadOnlyList<GameSummaryDto>> GetGamesAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task AddToLibraryAsync(string slug, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<ChannelReleaseDto> GetChannelReleaseAsync(string slug, string channel, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<IssuedTicketDto> RequestTicketAsync(string slug, string serverAddress, string channel, CancellationToken cancellationToken) => throw new NotSupportedException();
     }
 }
