@@ -16,8 +16,9 @@ public interface IAuthService
     Task<UserInfo> SignInAsync(CancellationToken cancellationToken);
 
     /// <summary>
-    /// Restaura la sesión guardada. Devuelve <see langword="null" /> (y borra el token) si no hay
-    /// ninguna o Identity la rechaza; un fallo de red se propaga y el token se conserva.
+    /// Restaura la sesión guardada (refresh con backoff). Devuelve <see langword="null" /> (y borra
+    /// el token) si no hay ninguna o Identity la rechaza; un fallo de red que no cede se propaga y el
+    /// token se conserva.
     /// </summary>
     Task<UserInfo?> TryRestoreSessionAsync(CancellationToken cancellationToken);
 

@@ -258,6 +258,7 @@ public sealed class GameManager : IGameManager, IAsyncDisposable
 
     // Sin tope a lo que tarde: no debe quedar a medias.
     await _uninstall.UninstallAsync(slug, CancellationToken.None);
+    _updates.Forget(slug);
     Refresh();
     StatusChanged?.Invoke(slug);
   }
@@ -437,6 +438,7 @@ public sealed class GameManager : IGameManager, IAsyncDisposable
         {
           case JobKind.Install:
             outcome = await _install.InstallAsync(job.Slug, job.Control, progress, linked.Token);
+            _updates.Forget(job.Slug);
             break;
           case JobKind.Update:
             outcome = await _updates.UpdateAsync(job.Slug, job.Control, progress, linked.Token);

@@ -19,14 +19,19 @@ public sealed class GameUpdateService(GameInstaller installer, InstallRegistry r
     /// <summary>La versión nueva de un juego, o null si está al día.</summary>
     public string? AvailableFor(string slug)
     {
-        string? version;
         lock (_lock)
         {
-            version = _available.GetValueOrDefault(slug);
+            return _available.GetValueOrDefault(slug);
         }
+    }
 
-        // A game installed again since the check may already be at that version.
-        return version is not null && InstalledGame.Load(registry.FolderFor(slug))?.Version != version ? version : null;
+    /// <summary>Olvida lo encontrado para un juego que se acaba de instalar o desinstalar.</summary>
+    public void Forget(string slug)
+    {
+        lock (_lock)
+        {
+            _available.Remove(slug);
+        }
     }
 
     public async Task CheckAsync(CancellationToken cancellationToken)
@@ -42,7 +47,7 @@ public sealed class GameUpdateService(GameInstaller installer, InstallRegistry r
                     found[slug] = release.Version;
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 // Un juego que no se puede consultar ahora no tapa a los demás; se vuelve a mirar en la próxima vuelta.
                 if (AvailableFor(slug) is { } known)
@@ -84,11 +89,7 @@ public sealed class GameUpdateService(GameInstaller installer, InstallRegistry r
 
         var outcome = await installer.InstallOrUpdateAsync(slug, folder, installed.Channel, registry.ParallelDownloads,
             control, progress, cancellationToken);
-        lock (_lock)
-        {
-            _available.Remove(slug);
-        }
-
+        Forget(slug);
         Changed?.Invoke();
         return outcome;
     }

@@ -14,6 +14,9 @@ public sealed class TokenManager
     /// <summary>Margen para refrescar un access token antes de que caduque de verdad.</summary>
     private static readonly TimeSpan Skew = TimeSpan.FromSeconds(30);
 
+    /// <summary>Esperas entre los intentos del refresh al restaurar la sesión cuando falla la red.</summary>
+    private static readonly TimeSpan[] RestoreBackoff = [TimeSpan.FromSeconds(0.5), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2)];
+
     private readonly HttpClient _http;
     private readonly OidcDiscovery _discovery;
     private readonly ITokenStore _store;
@@ -48,7 +51,8 @@ public sealed class TokenManager
 
     /// <summary>
     /// Canjea el refresh token guardado. False si no hay ninguno o Identity lo rechaza (entonces se
-    /// borra); un fallo de red se propaga y el token sigue guardado para el próximo arranque.
+    /// borra); un fallo de red se reintenta con <see cref="RestoreBackoff" /> y, si sigue, se propaga
+    /// y el token sigue guardado para el próximo arranque.
     /// </summary>
     public async Task<bool> TryRestoreSessionAsync(CancellationToken cancellationToken)
     {
@@ -61,9 +65,20 @@ public sealed class TokenManager
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            await SetAsync(await RefreshAsync(refreshToken, null, cancellationToken).ConfigureAwait(false),
-                cancellationToken).ConfigureAwait(false);
-            return true;
+            for (var attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    await SetAsync(await RefreshAsync(refreshToken, null, cancellationToken).ConfigureAwait(false),
+                        cancellationToken).ConfigureAwait(false);
+                    return true;
+                }
+                catch (Exception ex) when (attempt < RestoreBackoff.Length && (ex is HttpRequestException
+                    || (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)))
+                {
+                    await Task.Delay(RestoreBackoff[attempt], cancellationToken).ConfigureAwait(false);
+                }
+            }
         }
         catch (SessionExpiredException)
         {

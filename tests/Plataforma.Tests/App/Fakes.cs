@@ -60,7 +60,7 @@ internal sealed class FakeApi : ILauncherApi
 {
     public List<GameSummaryDto> Library { get; } = [];
     public List<GameSummaryDto> Games { get; } = [];
-    /// <summary>Thrown by every library and catalog call while set.</summary>
+    /// <summary>Thrown by every library, catalog and channel release call while set.</summary>
     public Exception? Fail { get; set; }
 
     public Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken = default) =>
@@ -86,7 +86,7 @@ internal sealed class FakeApi : ILauncherApi
     }
 
     public Task<ChannelReleaseDto> GetChannelReleaseAsync(string slug, string channel, CancellationToken cancellationToken) =>
-        Task.FromResult(Release!);
+        Run(() => Release!);
     public Task<IssuedTicketDto> RequestTicketAsync(string slug, string serverAddress, string channel, CancellationToken cancellationToken) =>
         throw new NotSupportedException();
 

@@ -24,9 +24,12 @@ internal sealed class GameHarness : IAsyncDisposable
     private static readonly ManifestChunking Chunking = new(64, 256, 1024);
     private readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
-    public GameHarness(bool trustKey = true, int parallel = 4)
+    public GameHarness(bool trustKey = true, int parallel = 4, IProcessLauncher? launcher = null)
     {
-        var options = new LauncherOptions { Games = { InstallRoot = Path.Combine(Root, "games") } };
+        var options = new LauncherOptions
+        {
+            Games = { InstallRoot = Path.Combine(Root, "games"), UpdateCheckInterval = TimeSpan.FromMilliseconds(50) }
+        };
         if (trustKey)
         {
             options.TrustedManifestKeys["test"] = Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
@@ -39,15 +42,17 @@ internal sealed class GameHarness : IAsyncDisposable
         var installer = new GameInstaller(api, new HttpClient(new Store(this)), new TrustedManifestKeys(options.TrustedManifestKeys),
             options.Games, TimeProvider.System, null, step => { if (step == CutAt) throw CutInUse ? new IOException(step) : new InvalidOperationException(step); },
             HttpPolicy.Strict);
-        var processes = new GameProcessService(registry, new SystemProcessLauncher(), api, () => null!, "1.0.0");
+        var processes = new GameProcessService(registry, launcher ?? new SystemProcessLauncher(), api, () => null!, "1.0.0");
+        Updates = new GameUpdateService(installer, registry, api, options.Games);
         Games = new GameManager(new InstallService(installer, registry, options.Games),
-            new GameUpdateService(installer, registry, api, options.Games), new VerifyService(installer, registry),
+            Updates, new VerifyService(installer, registry),
             new UninstallService(registry, processes.IsRunning), processes, registry, options.Games);
     }
 
     public string Root { get; } = Directory.CreateTempSubdirectory("coregames-").FullName;
     public string Folder => Path.Combine(Root, "games", Slug);
     public GameManager Games { get; }
+    public GameUpdateService Updates { get; }
     public ConcurrentDictionary<string, byte[]> Blobs { get; } = new();
     public ConcurrentQueue<string> Requests { get; } = new();
     public FakeApi Api { get; } = new();

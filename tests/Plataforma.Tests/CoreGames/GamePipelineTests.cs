@@ -1,4 +1,8 @@
+using System.IO.Pipes;
+using Plataforma.Contracts.Launcher;
 using Plataforma.Launcher.Core.Games;
+using Plataforma.Launcher.Core.Ipc;
+using Plataforma.Tests.CoreRest;
 using Plataforma.Updates;
 using static Plataforma.Tests.CoreGames.GameHarness;
 
@@ -95,9 +99,52 @@ public sealed class GamePipelineTests
         Assert.True(File.Exists(Path.Combine(outside, "keep.txt")));
         Assert.Equal(GameStatus.NotInstalled, h.Games.GetStatus(Slug));
 
-        // The update found before the uninstall is not offered once the game is installed again at that version.
+        // The update found before the uninstall is not offered once the game is installed again at a newer version.
+        h.Publish("3.0.0", V2());
         await h.RunAsync(h.Games.Install(Slug, "Demo"));
         Assert.Equal(GameStatus.Ready, h.Games.GetStatus(Slug));
+    }
+
+    [Fact]
+    public async Task The_update_loop_goes_on_after_a_check_that_times_out()
+    {
+        await using var h = new GameHarness();
+        h.Publish("1.0.0", V1());
+        await h.RunAsync(h.Games.Install(Slug, "Demo"));
+        h.Publish("2.0.0", V2());
+        h.Api.Fail = new TaskCanceledException("timeout");
+        using var stop = new CancellationTokenSource();
+
+        var loop = h.Updates.RunAsync(stop.Token);
+        await Task.Delay(200);
+        Assert.False(loop.IsCompleted);
+        Assert.Equal(GameStatus.Ready, h.Games.GetStatus(Slug));
+        h.Api.Fail = null;
+        await Until(() => h.Games.GetStatus(Slug) == GameStatus.UpdateAvailable);
+
+        await stop.CancelAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => loop);
+    }
+
+    [Fact]
+    public async Task A_running_game_is_told_when_a_check_finds_an_update()
+    {
+        var launcher = new RecordingLauncher();
+        await using var h = new GameHarness(launcher: launcher);
+        h.Publish("1.0.0", V1());
+        await h.RunAsync(h.Games.Install(Slug, "Demo"));
+        await h.Games.LaunchAsync(Slug);
+        await using var pipe = new NamedPipeClientStream(".", launcher.Arguments.Single()["--plat-pipe=".Length..],
+            PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        await pipe.ConnectAsync(5000);
+        await IpcFraming.WriteAsync(pipe, LauncherIpc.Serialize(new IpcRequest(1, 1, "hello", SdkVersion: "0.1")), default);
+        Assert.NotNull((await PipeServerTests.Read(pipe)).Hello);
+
+        h.Publish("2.0.0", V2());
+        await h.Games.CheckUpdatesAsync(CancellationToken.None);
+
+        var pushed = await PipeServerTests.Read(pipe);
+        Assert.Equal((LauncherIpc.Events.UpdateRequired, "2.0.0"), (pushed.Event, pushed.Version));
     }
 
     [Fact]
@@ -184,5 +231,24 @@ public sealed class GamePipelineTests
 
         Assert.Equal(expected, InstalledGame.Load(h.Folder)!.Version);
         h.AssertFolderHolds(expected == "1.0.0" ? V1() : V2());
+    }
+
+    /// <summary>Records each start's arguments; the game runs until the test ends.</summary>
+    private sealed class RecordingLauncher : IProcessLauncher
+    {
+        public List<string> Arguments { get; } = [];
+
+        public IGameProcess Start(string executable, IReadOnlyList<string> arguments, string workingDirectory)
+        {
+            Arguments.AddRange(arguments);
+            return new Running();
+        }
+
+        private sealed class Running : IGameProcess
+        {
+            public int Id => 1;
+            public Task WaitForExitAsync(CancellationToken cancellationToken) => Task.Delay(Timeout.Infinite, cancellationToken);
+            public void Dispose() { }
+        }
     }
 }

@@ -71,7 +71,7 @@ public sealed class PipeServerTests
         return await Read(pipe);
     }
 
-    private static async Task<IpcMessage> Read(Stream pipe)
+    internal static async Task<IpcMessage> Read(Stream pipe)
     {
         var frame = await IpcFraming.ReadAsync(pipe, new CancellationTokenSource(5000).Token);
         Assert.True(LauncherIpc.TryParseMessage(frame.Body, out var message), Encoding.UTF8.GetString(frame.Body ?? []));

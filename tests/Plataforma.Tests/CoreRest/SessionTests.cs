@@ -43,6 +43,27 @@ public sealed class SessionTests : IDisposable
     }
 
     [Fact]
+    public async Task Restore_retries_a_network_failure_but_not_a_rejection()
+    {
+        var store = new DpapiTokenStore(_dir);
+        await store.SaveRefreshTokenAsync("r1", default);
+        var failures = 1;
+        var identity = new FakeIdentity(form => form["refresh_token"] != "r1"
+            ? Json(HttpStatusCode.BadRequest, """{"error":"invalid_grant"}""")
+            : failures-- > 0
+                ? throw new HttpRequestException("red caída")
+                : Json(HttpStatusCode.OK, $$"""{"access_token":"a1","id_token":"{{IdToken("u1", "Ana")}}","expires_in":3600}"""));
+
+        Assert.True(await Manager(identity, store).TryRestoreSessionAsync(default));
+        Assert.Equal(2, identity.TokenCalls);
+
+        await store.SaveRefreshTokenAsync("gone", default);
+        Assert.False(await Manager(identity, store).TryRestoreSessionAsync(default));
+        Assert.Equal(3, identity.TokenCalls);
+        Assert.Null(await store.LoadRefreshTokenAsync(default));
+    }
+
+    [Fact]
     public async Task Authenticated_handler_retries_once_after_401()
     {
         var identity = new FakeIdentity(form => form["refresh_token"] == "r1"
