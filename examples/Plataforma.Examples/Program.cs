@@ -1,14 +1,8 @@
-// Llamadas públicas de 001 y 004 que el launcher no hace: direcciones de servidor, el evento de
-// borrado de cuentas, las claves de revocación y las claves de una subida incremental.
-using Plataforma.Contracts.Catalog;
+// Llamadas públicas de 001 y 004 que el launcher no hace: el evento de borrado de cuentas, las
+// claves de revocación y las claves de una subida incremental.
 using Plataforma.Contracts.Deletion;
 using Plataforma.Contracts.Revocation;
 using Plataforma.Updates;
-
-foreach (string address in new[] { "play.example.com:7777", "[fd00::1]:443", "sin-puerto" })
-{
-    Console.WriteLine($"ServerAddress.IsValid({address}) = {ServerAddress.IsValid(address)}");
-}
 
 var fields = UserDeletionStream.Format(Guid.NewGuid(), DateTimeOffset.UtcNow);
 Console.WriteLine($"{UserDeletionStream.DefaultName}: {string.Join(", ", fields)}");

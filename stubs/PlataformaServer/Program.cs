@@ -168,8 +168,8 @@ app.MapGet("/Account/Privacy", () =>
 // --- API ---
 app.MapGet("/api/launcher/status", (string? channel, string? version) =>
 {
-    var launcher = Load().Launcher;
-    return new LauncherStatusDto(launcher.Latest, launcher.MinSupported, Older(version, launcher.MinSupported));
+    if (!Load().Launcher.TryGetValue(channel ?? "stable", out var launcher)) return Results.NotFound();
+    return Results.Ok(new LauncherStatusDto(launcher.Latest, launcher.MinSupported, Older(version, launcher.MinSupported)));
 });
 
 var api = app.MapGroup("/api").AddEndpointFilter(async (ctx, next) =>
@@ -291,7 +291,7 @@ GameSummaryDto Summary(Game g, HttpContext c) => new(g.Slug, g.Title, g.Descript
             "png", Base(c) + "media/" + file, new FileInfo(path).Length);
     }).ToList()) : null);
 
-sealed record Data(int ChunkDelayMs, int TokenLifetimeSeconds, LauncherInfo Launcher, TestUser User, List<Game> Games);
+sealed record Data(int ChunkDelayMs, int TokenLifetimeSeconds, Dictionary<string, LauncherInfo> Launcher, TestUser User, List<Game> Games);
 sealed record LauncherInfo(string Latest, string MinSupported);
 sealed record TestUser(string Sub, string Name, string Email, List<string> Owned);
 sealed record Game(string Slug, string Title, string Description, List<string> Tags, AccessPolicy Access,

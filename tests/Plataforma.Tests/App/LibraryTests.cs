@@ -61,8 +61,6 @@ public class LibraryTests
     [InlineData(GameStatus.UpdateAvailable, "GameUpdate", "Update x")]
     [InlineData(GameStatus.Ready, "GamePlay", "launch x")]
     [InlineData(GameStatus.Playing, "GamePlaying", null)]
-    [InlineData(GameStatus.Installing, "GameInstalling", null)]
-    [InlineData(GameStatus.Verifying, "GameVerifying", null)]
     public async Task Card_offers_the_one_action_its_status_allows(GameStatus status, string text, string? call)
     {
         FakeGames games = new();

@@ -37,6 +37,7 @@ public class ContractsTests
     [InlineData("http://cdn.example.com/a", false)]
     [InlineData("https://user:pw@cdn.example.com/a", false)]
     [InlineData("ftp://build01/a", false)]
+    [InlineData("http://8.8.8.8/a", false)]
     public void Http_policy_allows_plain_http_only_to_local_or_approved_hosts(string url, bool allowed) =>
         Assert.Equal(allowed, new HttpPolicy(["build01", "8.8.8.8", "*"]).IsAllowed(new Uri(url)));
 

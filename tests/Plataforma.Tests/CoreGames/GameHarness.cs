@@ -69,7 +69,7 @@ internal sealed class GameHarness : IAsyncDisposable
     }
 
     /// <summary>Builds, chunks and signs a version from <paramref name="files"/> and points the channel at it.</summary>
-    public BuildManifest Publish(string version, Dictionary<string, byte[]> files, string keyId = "test",
+    public BuildManifest Publish(string version, Dictionary<string, byte[]> files,
         Func<string, string>? beforeSigning = null, Func<string, string>? afterSigning = null)
     {
         var source = Path.Combine(Root, "src", version);
@@ -86,7 +86,7 @@ internal sealed class GameHarness : IAsyncDisposable
 
         var manifest = BuildManifest.Create(Slug, version, "game.sh", Chunking, source);
         var json = Encoding.UTF8.GetBytes((beforeSigning ?? (text => text))(Encoding.UTF8.GetString(manifest.ToJson())));
-        var signature = ManifestVerifier.Sign(json, keyId, _key);
+        var signature = ManifestVerifier.Sign(json, "test", _key);
         json = Encoding.UTF8.GetBytes((afterSigning ?? (text => text))(Encoding.UTF8.GetString(json)));
         Blobs[BuildStorageKeys.Manifest(Slug, version)] = json;
         Blobs[BuildStorageKeys.Signature(Slug, version)] = Encoding.UTF8.GetBytes(signature);

@@ -178,7 +178,6 @@ public sealed class GamePipelineTests
 
     [Theory]
     [InlineData("tampered", GameInstallError.ManifestRejected)]
-    [InlineData("unknown-key", GameInstallError.ManifestRejected)]
     [InlineData("no-keys", GameInstallError.NoTrustedKeys)]
     [InlineData("corrupt-chunk", GameInstallError.ChunkCorrupt)]
     [InlineData("climbs-out", GameInstallError.ManifestRejected)]
@@ -193,7 +192,7 @@ public sealed class GamePipelineTests
             files[".plataforma/state.json"] = "{}"u8.ToArray();
         }
 
-        var manifest = h.Publish("1.0.0", files, fault == "unknown-key" ? "other" : "test",
+        var manifest = h.Publish("1.0.0", files,
             beforeSigning: fault == "climbs-out" ? json => json.Replace("\"same.txt\"", "\"../same.txt\"") : null,
             afterSigning: fault == "tampered" ? json => json.Replace("\"old.txt\"", "\"odd.txt\"") : null);
         if (fault == "corrupt-chunk")

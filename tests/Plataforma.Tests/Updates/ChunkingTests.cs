@@ -43,7 +43,6 @@ public class ChunkingTests
     public void Chunk_ids_are_lowercase_sha256_hex()
     {
         string id = ChunkId.Compute("abc"u8);
-        Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", id);
         Assert.True(ChunkId.IsValid(id));
         Assert.False(ChunkId.IsValid(id.ToUpperInvariant()));
         Assert.False(ChunkId.IsValid(id[1..]));

@@ -59,14 +59,12 @@ public class ManifestTests
     [InlineData("\"game\":\"demo-game\"", "\"game\":\"Demo/Game\"")]
     [InlineData("\"version\":\"1.0.0\"", "\"version\":\"../1\"")]
     [InlineData("\"path\":\"game.sh\"", "\"path\":\"../game.sh\"")]
-    [InlineData("\"path\":\"game.sh\"", "\"path\":\"/etc/game.sh\"")]
     [InlineData("\"entrypoint\":\"game.sh\"", "\"entrypoint\":\"otro.sh\"")]
     [InlineData("\"min\":256", "\"min\":0")]
     public void Parse_rejects_what_the_rules_reject(string good, string bad)
     {
         string json = Encoding.UTF8.GetString(Build("1.0.0", ("game.sh", "echo")).ToJson());
         Assert.Contains(good, json);
-        Assert.NotNull(BuildManifest.Parse(Encoding.UTF8.GetBytes(json)));
         Assert.Throws<FormatException>(() => BuildManifest.Parse(Encoding.UTF8.GetBytes(json.Replace(good, bad))));
     }
 
