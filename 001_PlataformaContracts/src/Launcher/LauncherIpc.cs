@@ -191,7 +191,7 @@ public static class IpcFraming
             // caller's token alone, so an idle peer between messages is not cut off.
             return await ReadExactAsync(stream, body, timeout.Token).ConfigureAwait(false)
                 ? new IpcReadResult(IpcReadStatus.Message, body)
-                : new IpcReadResult(IpcReadStatus.Closed, []);
+                : new IpcReadResult(IpcReadStatus.Invalid, []);
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
@@ -206,7 +206,7 @@ public static class IpcFraming
         {
             var read = await stream.ReadAsync(buffer.AsMemory(total), cancellationToken).ConfigureAwait(false);
             // A zero-byte read means the peer closed; a partial header or body at that point is
-            // dropped and reported as Closed.
+            // dropped, and ReadAsync reports a cut header as Closed and a cut body as Invalid.
             if (read == 0)
             {
                 return false;

@@ -32,6 +32,7 @@ public sealed partial class LibraryViewModel : ViewModelBase, IDisposable
     private readonly IFolderOpener _opener;
     private readonly ICoverProvider? _covers;
     private CancellationTokenSource _coversCts = new();
+    private bool _disposed;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsEmpty))]
@@ -118,6 +119,12 @@ public sealed partial class LibraryViewModel : ViewModelBase, IDisposable
         try
         {
             IReadOnlyList<LibraryItemDto> items = await _api.GetLibraryAsync();
+            // A library disposed while the request was out (sign-out) has nothing left to fill.
+            if (_disposed)
+            {
+                return;
+            }
+
             _games.Refresh();
 
             // Cover loads of the old cards are cancelled before the cards are replaced, and the
@@ -184,6 +191,10 @@ public sealed partial class LibraryViewModel : ViewModelBase, IDisposable
             HashSet<string> owned = library.Select(i => i.Game.Slug).ToHashSet(StringComparer.Ordinal);
             IReadOnlyList<Plataforma.Contracts.Catalog.GameSummaryDto> games =
                 await _api.GetGamesAsync();
+            if (_disposed)
+            {
+                return;
+            }
 
             Catalog.Clear();
             foreach (Plataforma.Contracts.Catalog.GameSummaryDto game in games.Where(g =>
@@ -213,9 +224,10 @@ public sealed partial class LibraryViewModel : ViewModelBase, IDisposable
         {
             await _api.AddToLibraryAsync(item.Slug);
             HighlightedSlug = item.Slug;
-            // The reload rebuilds the catalog without this item, which is why IsAdding is reset
-            // only on failure.
+            // The reload rebuilds the catalog without this item; when the reload fails the item
+            // stays, so IsAdding is reset either way.
             await LoadAsync();
+            item.IsAdding = false;
         }
         catch (SessionExpiredException)
         {
@@ -244,6 +256,7 @@ public sealed partial class LibraryViewModel : ViewModelBase, IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _coversCts.Cancel();
         _coversCts.Dispose();
         _games.StatusChanged -= OnStatusChanged;

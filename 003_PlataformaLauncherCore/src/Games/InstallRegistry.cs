@@ -83,7 +83,9 @@ public sealed class InstallRegistry
     {
         lock (_lock)
         {
-            var map = Load();
+            // A record that exists but cannot be read fails the registration instead of being
+            // written over with this one entry.
+            var map = Load(forWrite: true);
             // Stored fully qualified, so a later change of current directory cannot change where
             // the folder points.
             map[slug] = Path.GetFullPath(folder);
@@ -152,7 +154,7 @@ public sealed class InstallRegistry
         return result;
     }
 
-    private Dictionary<string, string> Load()
+    private Dictionary<string, string> Load(bool forWrite = false)
     {
         try
         {
@@ -172,6 +174,10 @@ public sealed class InstallRegistry
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             // No record: games are simply installed in the root.
+            if (forWrite)
+            {
+                throw new GameInstallException(GameInstallError.Failed, "No se pudo leer el registro de juegos instalados.", ex);
+            }
         }
 
         return new Dictionary<string, string>(StringComparer.Ordinal);

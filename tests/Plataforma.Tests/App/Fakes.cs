@@ -63,9 +63,15 @@ internal sealed class FakeApi : ILauncherApi
     /// <summary>Thrown by every library, catalog and channel release call while set.</summary>
     public Exception? Fail { get; set; }
 
-    public Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken = default) =>
-        Run<IReadOnlyList<LibraryItemDto>>(() =>
+    /// <summary>Awaited by the library call before it answers.</summary>
+    public Task LibraryGate { get; set; } = Task.CompletedTask;
+
+    public async Task<IReadOnlyList<LibraryItemDto>> GetLibraryAsync(CancellationToken cancellationToken = default)
+    {
+        await LibraryGate;
+        return await Run<IReadOnlyList<LibraryItemDto>>(() =>
             Library.Select(g => new LibraryItemDto(g, EntitlementSource.Free, DateTimeOffset.UnixEpoch)).ToList());
+    }
 
     public Task<IReadOnlyList<GameSummaryDto>> GetGamesAsync(CancellationToken cancellationToken = default) =>
         Run<IReadOnlyList<GameSummaryDto>>(() => Games.ToList());

@@ -54,6 +54,17 @@ public class LibraryTests
         await library.LoadCommand.ExecuteAsync(null);
         Assert.Equal(Strings.LoginSessionEnded, Assert.IsType<LoginViewModel>(vm.Current).Error);
         Assert.False(vm.IsSignedIn);
+
+        // Signing out while the library still loads leaves the login screen with no error.
+        shell.Api.Fail = null;
+        TaskCompletionSource answer = new();
+        shell.Api.LibraryGate = answer.Task;
+        vm = shell.Build();
+        Task start = vm.InitializeAsync();
+        await vm.SignOutCommand.ExecuteAsync(null);
+        answer.SetResult();
+        await start;
+        Assert.Null(Assert.IsType<LoginViewModel>(vm.Current).Error);
     }
 
     [Theory]

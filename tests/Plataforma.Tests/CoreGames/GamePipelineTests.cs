@@ -41,6 +41,12 @@ public sealed class GamePipelineTests
         Assert.Equal(GameStatus.Ready, h.Games.GetStatus(Slug));
         Assert.True(OperatingSystem.IsWindows() ||
             File.GetUnixFileMode(Path.Combine(h.Folder, "game.sh")).HasFlag(UnixFileMode.UserExecute));
+
+        // A games record that cannot be read fails the registration and is not written over.
+        var record = Path.Combine(h.Root, "games.json");
+        File.WriteAllText(record, "{\"otro\": ");
+        Assert.Equal(JobState.Failed, (await h.RunAsync(h.Games.Install(Slug, "Demo"))).State);
+        Assert.Equal("{\"otro\": ", File.ReadAllText(record));
     }
 
     [Fact]

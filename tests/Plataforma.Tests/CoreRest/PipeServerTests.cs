@@ -58,7 +58,8 @@ public sealed class PipeServerTests
         Assert.Equal(LauncherIpc.ErrorCodes.TooLarge, (await Read(pipe)).Error?.Code);
         Assert.Equal(IpcReadStatus.Closed, (await IpcFraming.ReadAsync(pipe, default)).Status);
 
-        // The game can connect again; the new connection starts without hello.
+        // The game can connect again once the closed pipe is reopened; the new connection starts without hello.
+        await Task.Delay(200);
         await using var again = new NamedPipeClientStream(".", name, PipeDirection.InOut,
             PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         await again.ConnectAsync(5000);
