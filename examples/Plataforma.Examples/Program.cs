@@ -1,5 +1,5 @@
-// Llamadas públicas de 001 y 004 que el launcher no hace: el evento de borrado de cuentas, las
-// claves de revocación y las claves de una subida incremental.
+// Llamadas públicas de Plataforma.Contracts y Plataforma.Updates que el launcher no hace: el evento de
+// borrado de cuentas, las claves de revocación y las claves de una subida incremental.
 using Plataforma.Contracts.Deletion;
 using Plataforma.Contracts.Revocation;
 using Plataforma.Updates;

@@ -1,7 +1,7 @@
 // Stand-in for the platform's servers, for running the launcher on this machine: the OIDC identity server (one test
 // user, approved without a password page), the launcher's API, the build store (manifests signed with the test key
-// in test-key.pem and their chunks, built at start from games/<slug>/<version>/ with the 004 library) and the media
-// host (covers/). Data: data.json, read on each request. Start: see ../README.md.
+// in test-key.pem and their chunks, built at start from games/<slug>/<version>/ with the Plataforma.Updates library)
+// and the media host (covers/). Data: data.json, read on each request. Start: see ../README.md.
 using System.Buffers.Binary;
 using System.Buffers.Text;
 using System.Collections.Concurrent;
@@ -43,7 +43,7 @@ Data Load() => JsonSerializer.Deserialize<Data>(File.ReadAllBytes(Path.Combine(h
 using var key = ECDsa.Create();
 key.ImportFromPem(File.ReadAllText(Path.Combine(here, "test-key.pem")));
 
-// Build store: every games/<slug>/<version>/ folder becomes a signed build in the 004 layout.
+// Build store: every games/<slug>/<version>/ folder becomes a signed build in the BuildStorageKeys layout.
 string store = Path.Combine(Path.GetTempPath(), "plataforma-stub-store");
 if (Directory.Exists(store)) Directory.Delete(store, recursive: true);
 var builds = new Dictionary<(string Slug, string Version), (long Size, string Sha256)>();
