@@ -12,7 +12,7 @@ using Plataforma.Updates;
 using Plataforma.Updates.Chunking;
 using Plataforma.Updates.Manifest;
 
-namespace Plataforma.Tests.CoreGames;
+namespace Plataforma.Tests.Core;
 
 /// <summary>
 /// A signed build store served from memory, and the GameManager joined as LauncherHost joins it.

@@ -2,11 +2,10 @@ using System.IO.Pipes;
 using Plataforma.Contracts.Launcher;
 using Plataforma.Launcher.Core.Games;
 using Plataforma.Launcher.Core.Ipc;
-using Plataforma.Tests.CoreRest;
 using Plataforma.Updates;
-using static Plataforma.Tests.CoreGames.GameHarness;
+using static Plataforma.Tests.Core.GameHarness;
 
-namespace Plataforma.Tests.CoreGames;
+namespace Plataforma.Tests.Core;
 
 public sealed class GamePipelineTests
 {

@@ -1,7 +1,7 @@
 using Plataforma.Launcher.Core.Instance;
 using Plataforma.Launcher.Core.Protocol;
 
-namespace Plataforma.Tests.CoreRest;
+namespace Plataforma.Tests.Core;
 
 public sealed class LinkTests
 {

@@ -3,7 +3,7 @@ using Plataforma.Launcher.Core;
 using Plataforma.Launcher.Core.Updates;
 using Plataforma.Tests.App;
 
-namespace Plataforma.Tests.CoreRest;
+namespace Plataforma.Tests.Core;
 
 public sealed class SelfUpdateTests
 {

@@ -6,7 +6,7 @@ using Plataforma.Launcher.Core.Api;
 using Plataforma.Launcher.Core.Auth;
 using Plataforma.Launcher.Core.Tokens;
 
-namespace Plataforma.Tests.CoreRest;
+namespace Plataforma.Tests.Core;
 
 public sealed class SessionTests : IDisposable
 {

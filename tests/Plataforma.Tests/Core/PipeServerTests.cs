@@ -6,7 +6,7 @@ using Plataforma.Contracts.Tickets;
 using Plataforma.Launcher.Core.Auth;
 using Plataforma.Launcher.Core.Ipc;
 
-namespace Plataforma.Tests.CoreRest;
+namespace Plataforma.Tests.Core;
 
 public sealed class PipeServerTests
 {
