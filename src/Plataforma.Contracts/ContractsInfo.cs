@@ -1,6 +1,6 @@
 namespace Plataforma.Contracts;
 
-/// <summary>Assembly metadata for the shared Slice-0 contracts.</summary>
+/// <summary>Assembly metadata for the shared contracts.</summary>
 public static class ContractsInfo
 {
     /// <summary>The logical assembly name.</summary>

@@ -31,7 +31,7 @@ public class App : global::Avalonia.Application
                 Program.Instance?.Dispose();
             };
 
-            var server = Program.Instance?.StartServer(args =>
+            var serverStarted = Program.Instance?.StartServer(args =>
             {
                 // The window and view model are touched only on the UI thread; the callback
                 // returns without waiting for that work.
@@ -43,7 +43,7 @@ public class App : global::Avalonia.Application
                 return Task.CompletedTask;
             });
             // Null means there is no instance to serve from; only an explicit false is logged.
-            if (server == false)
+            if (serverStarted == false)
             {
                 Trace.TraceWarning("El launcher sigue sin servidor de instancia única.");
             }

@@ -16,7 +16,7 @@ public static class BuildStorageKeys
 
     public static string Chunk(string chunkId)
     {
-        if (!ChunkId.IsValid(chunkId.AsSpan()))
+        if (!ChunkId.IsValid(chunkId))
         {
             throw new ArgumentException("El id del chunk no es un SHA-256 hexadecimal en minúscula.", nameof(chunkId));
         }
@@ -73,7 +73,7 @@ public static class BuildStorageKeys
 
     public static string UploadChunk(string gameSlug, string uploadId, string chunkId)
     {
-        if (!ChunkId.IsValid(chunkId.AsSpan()))
+        if (!ChunkId.IsValid(chunkId))
         {
             throw new ArgumentException("El id del chunk no es un SHA-256 hexadecimal en minúscula.", nameof(chunkId));
         }

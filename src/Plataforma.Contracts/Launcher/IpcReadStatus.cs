@@ -19,7 +19,7 @@ public enum IpcReadStatus
     Closed,
 
     /// <summary>
-    /// The 4-byte length prefix exceeded <see cref="FrameCodec.MaxPayloadBytes"/>, the buffer
+    /// The 4-byte length prefix exceeded <see cref="LauncherIpc.MaxMessageBytes"/>, the buffer
     /// cap a malformed length prefix must never allocate past.
     /// </summary>
     TooLarge,

@@ -27,8 +27,7 @@ public static class Pkce
     {
         // Verifier characters are base64url, all ASCII, so ASCII encoding matches the bytes the
         // server hashes.
-        byte[] hash = SHA256.HashData(Encoding.ASCII.GetBytes(verifier));
-        return Base64Url.EncodeToString(hash);
+        return Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
     }
 
     /// <summary>Valor de un solo uso que une la petición con su callback (evita forzar logins).</summary>

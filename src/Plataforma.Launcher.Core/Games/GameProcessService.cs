@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Plataforma.Contracts.Launcher;
 using Plataforma.Launcher.Core.Api;
 using Plataforma.Launcher.Core.Auth;
 using Plataforma.Launcher.Core.Ipc;
@@ -6,9 +7,9 @@ using Plataforma.Launcher.Core.Ipc;
 namespace Plataforma.Launcher.Core.Games;
 
 /// <summary>
-/// Lanza los juegos instalados (ADR-0006). La sesión nace aquí, en el Core
-/// (CORE-04): se genera un pipe por ejecución y se lanza el proceso conocido
-/// con el nombre de ese pipe como argumento (ADR-0014).
+/// Lanza los juegos instalados. La sesión nace aquí, en el Core: se genera un
+/// pipe por ejecución y se lanza el proceso conocido con el nombre de ese pipe
+/// como argumento.
 /// </summary>
 public sealed class GameProcessService : IGameIpcBackend, IAsyncDisposable
 {
@@ -75,7 +76,7 @@ public sealed class GameProcessService : IGameIpcBackend, IAsyncDisposable
 
         var pipeName = NewPipeName();
 
-        // server_address es opcional (§5.7): ausente, el juego se conecta con
+        // server_address es opcional: ausente, el juego se conecta con
         // la dirección de siempre.
         var serverAddress = await TryGetServerAddressAsync(slug, installed.Channel);
 
@@ -98,7 +99,7 @@ public sealed class GameProcessService : IGameIpcBackend, IAsyncDisposable
         try
         {
             server.Start();
-            session.Process = _processes.Start(executable, new[] { $"--plat-pipe={pipeName}" }, folder);
+            session.Process = _processes.Start(executable, new[] { $"{LauncherIpc.PipeArgumentName}={pipeName}" }, folder);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -132,7 +133,7 @@ public sealed class GameProcessService : IGameIpcBackend, IAsyncDisposable
     }
 
     /// <summary>
-    /// La dirección del servidor del canal (§5.7). Best-effort: si la API falla
+    /// La dirección del servidor del canal. Best-effort: si la API falla
     /// o no responde en cinco segundos, se devuelve null.
     /// </summary>
     private async Task<string?> TryGetServerAddressAsync(string slug, string channel)
@@ -165,7 +166,7 @@ public sealed class GameProcessService : IGameIpcBackend, IAsyncDisposable
         }
 
         if (session is not null)
-            await session.Server.PublishAsync("updateRequired", version);
+            await session.Server.PublishAsync(LauncherIpc.Events.UpdateRequired, version);
     }
 
     async Task<Plataforma.Contracts.Tickets.IssuedTicketDto> IGameIpcBackend.RequestTicketAsync(

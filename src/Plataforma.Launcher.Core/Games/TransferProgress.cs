@@ -103,9 +103,9 @@ internal sealed class ProgressTracker
     private readonly Lock _lock = new();
     private readonly Queue<(long Time, long Bytes)> _samples = new();
     private readonly long _start;
-    private long _total;
+    private long _totalBytes;
     private long _bytesDone;
-    private long _network;
+    private long _networkBytes;
     private int _chunksDone;
     private readonly int _totalChunks;
 
@@ -115,7 +115,7 @@ internal sealed class ProgressTracker
         _sink = sink;
         _totalChunks = totalChunks;
         _start = time.GetTimestamp();
-        _total = totalBytes;
+        _totalBytes = totalBytes;
     }
 
     /// <summary>Accounts work and reports the new counters.</summary>
@@ -132,14 +132,14 @@ internal sealed class ProgressTracker
         lock (_lock)
         {
             _bytesDone += doneBytes;
-            _network += networkBytes;
+            _networkBytes += networkBytes;
             _chunksDone += doneChunks;
             // The total grows to match the bytes done when the estimate was low, so Fraction never
             // exceeds 1.
-            _total = Math.Max(_total, _bytesDone);
+            _totalBytes = Math.Max(_totalBytes, _bytesDone);
 
             var now = _time.GetTimestamp();
-            _samples.Enqueue((now, _network));
+            _samples.Enqueue((now, _networkBytes));
             // At least one sample is always kept, so Peek below always has a window start.
             while (_samples.Count > 1 && _time.GetElapsedTime(_samples.Peek().Time, now) > Window)
             {
@@ -149,18 +149,18 @@ internal sealed class ProgressTracker
             var windowSeconds = _time.GetElapsedTime(windowStart, now).TotalSeconds;
             // Windows shorter than 50 ms report 0 so the first tiny interval cannot produce a huge
             // speed.
-            var speed = windowSeconds > 0.05 ? (_network - windowBytes) / windowSeconds : 0;
+            var speed = windowSeconds > 0.05 ? (_networkBytes - windowBytes) / windowSeconds : 0;
             var elapsed = _time.GetElapsedTime(_start, now).TotalSeconds;
             // ETA only while downloading, once some bytes are done and some remain
             TimeSpan? eta = null;
-            if (phase == TransferPhase.Downloading && _bytesDone > 0 && elapsed > 0.05 && _total > _bytesDone)
+            if (phase == TransferPhase.Downloading && _bytesDone > 0 && elapsed > 0.05 && _totalBytes > _bytesDone)
             {
                 // The ETA uses the average installed rate since start: for example 100 MB done in
                 // 20 s with 400 MB left gives 80 s.
-                eta = TimeSpan.FromSeconds((_total - _bytesDone) / (_bytesDone / elapsed));
+                eta = TimeSpan.FromSeconds((_totalBytes - _bytesDone) / (_bytesDone / elapsed));
             }
 
-            progress = new TransferProgress(phase, _bytesDone, _total, speed, eta, _chunksDone, _totalChunks);
+            progress = new TransferProgress(phase, _bytesDone, _totalBytes, speed, eta, _chunksDone, _totalChunks);
         }
         _sink.Report(progress);
     }
@@ -171,7 +171,7 @@ internal sealed class ProgressTracker
         long remaining;
         lock (_lock)
         {
-            remaining = Math.Max(0, _total - _bytesDone);
+            remaining = Math.Max(0, _totalBytes - _bytesDone);
         }
         // The remaining difference is added as done bytes, so BytesDone equals BytesTotal after
         // this call.

@@ -1,5 +1,3 @@
-using System.Buffers.Text;
-
 namespace Plataforma.Launcher.Core.Protocol;
 
 /// <summary>

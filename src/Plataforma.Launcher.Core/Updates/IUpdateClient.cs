@@ -1,5 +1,3 @@
-using Velopack;
-
 namespace Plataforma.Launcher.Core.Updates;
 
 public interface IUpdateClient

@@ -1,5 +1,3 @@
-using Plataforma.Launcher.Core.Updates;
-
 namespace Plataforma.Launcher.Core.Updates;
 
 /// <summary>

@@ -111,10 +111,9 @@ internal sealed class LauncherHost : IDisposable
         // A bad key configuration does not abort startup. LoadTrustedKeys falls back to an empty
         // key set.
         _trustedKeys = LoadTrustedKeys(options);
-        ISettingsStore settings = Settings;
         // Install, process, update, verify and uninstall services all share this registry
         // instance, so they see one view of installed games.
-        InstallRegistry installRegistry = new(null, options, settings);
+        InstallRegistry installRegistry = new(null, options, Settings);
         GameInstaller installer = new(
             Api, _downloadHttp, _trustedKeys, options.Games, TimeProvider.System, null, null, policy);
         GameProcessService processes = new(
@@ -123,12 +122,11 @@ internal sealed class LauncherHost : IDisposable
             Api,
             () => Auth.CurrentUser,
             VelopackUpdateClient.AssemblyVersion());
-        GameUpdateService updateService = new(
+        GameUpdates = new(
             installer, installRegistry, Api, options.Games);
-        GameUpdates = updateService;
         Games = new GameManager(
             new InstallService(installer, installRegistry, options.Games),
-            updateService,
+            GameUpdates,
             new VerifyService(installer, installRegistry),
             new UninstallService(installRegistry, processes.IsRunning),
             processes,

@@ -48,7 +48,7 @@ public sealed partial class CatalogItemViewModel : ViewModelBase
             return;
         }
 
-        var image = await covers.LoadAsync(game.Cover, 220, cancellationToken);
+        var image = await covers.LoadAsync(game.Cover, GameCardViewModel.CoverWidth, cancellationToken);
         // Checked after the await, so an image that arrives once cancellation was requested never
         // replaces the card's cover.
         if (!cancellationToken.IsCancellationRequested)

@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.Input;
 using Plataforma.Launcher.Core.Games;
 using Plataforma.Launcher.Services;

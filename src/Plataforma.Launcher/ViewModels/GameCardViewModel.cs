@@ -31,7 +31,7 @@ public sealed partial class GameCardViewModel : ViewModelBase
 
     /// <summary>Error del último intento de jugar o desinstalar, o <c>null</c>.</summary>
     [ObservableProperty]
-    private string? _launchError;
+    private string? _actionError;
 
     public GameCardViewModel(
         GameSummaryDto game,
@@ -94,7 +94,6 @@ public sealed partial class GameCardViewModel : ViewModelBase
     {
         get
         {
-            DownloadJob? job;
             // Updating and every unlisted status both tell a queued job apart from a running one;
             // unlisted statuses fall back to the installing text.
             switch (Status)
@@ -108,15 +107,13 @@ public sealed partial class GameCardViewModel : ViewModelBase
                 case GameStatus.Playing:
                     return Strings.GamePlaying;
                 case GameStatus.Updating:
-                    job = Job;
-                    return job is not null && job.State == JobState.Queued
+                    return Job is { State: JobState.Queued }
                         ? Strings.GameQueued
                         : Strings.GameUpdating;
                 case GameStatus.Verifying:
                     return Strings.GameVerifying;
                 default:
-                    job = Job;
-                    return job is not null && job.State == JobState.Queued
+                    return Job is { State: JobState.Queued }
                         ? Strings.GameQueued
                         : Strings.GameInstalling;
             }
@@ -145,7 +142,7 @@ public sealed partial class GameCardViewModel : ViewModelBase
     public bool CanUseMenu => IsInstalled && Status is GameStatus.Ready or GameStatus.UpdateAvailable;
 
     /// <summary>El último error de este juego, o <c>null</c> si el último intento fue bien.</summary>
-    public string? ErrorText => LaunchError ?? (_games.LastJob(Slug) is { State: JobState.Failed } job ? FailureText(job) : null);
+    public string? ErrorText => ActionError ?? (_games.LastJob(Slug) is { State: JobState.Failed } job ? FailureText(job) : null);
 
     /// <summary>Si hay un error que mostrar en la tarjeta.</summary>
     public bool HasError => ErrorText is not null;
@@ -158,7 +155,7 @@ public sealed partial class GameCardViewModel : ViewModelBase
     {
         // The previous error is cleared before each attempt so the card shows only the outcome of
         // this one.
-        LaunchError = null;
+        ActionError = null;
         switch (Status)
         {
             case GameStatus.NotInstalled:
@@ -174,7 +171,7 @@ public sealed partial class GameCardViewModel : ViewModelBase
                 }
                 catch (GameInstallException ex)
                 {
-                    LaunchError = Services.ErrorText.For(ex.Error);
+                    ActionError = Services.ErrorText.For(ex.Error);
                 }
 
                 break;
@@ -188,7 +185,7 @@ public sealed partial class GameCardViewModel : ViewModelBase
     [RelayCommand]
     private void Verify()
     {
-        LaunchError = null;
+        ActionError = null;
         _games.Verify(Slug, Title);
     }
 
@@ -202,11 +199,11 @@ public sealed partial class GameCardViewModel : ViewModelBase
             {
                 await _games.UninstallAsync(Slug);
                 // The error is cleared only once the uninstall has succeeded.
-                LaunchError = null;
+                ActionError = null;
             }
             catch (GameInstallException ex)
             {
-                LaunchError = Services.ErrorText.For(ex.Error);
+                ActionError = Services.ErrorText.For(ex.Error);
             }
 
             Refresh();

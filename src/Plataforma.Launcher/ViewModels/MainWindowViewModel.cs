@@ -16,8 +16,8 @@ using Plataforma.Launcher.Services;
 namespace Plataforma.Launcher.ViewModels;
 
 /// <summary>
-/// Contenedor raíz (RF-02): instala la pantalla que corresponde a cada momento y recibe lo que empuja la
-/// plataforma web por el protocolo <c>plataforma://</c> (RF-09). Es también el dueño del
+/// Contenedor raíz: instala la pantalla que corresponde a cada momento y recibe lo que empuja la
+/// plataforma web por el protocolo <c>plataforma://</c>. Es también el dueño del
 /// <see cref="DownloadsViewModel">panel de gestión</see> y de escuchar los eventos del
 /// <see cref="IGameManager">operador</see>: así un tratamiento en curso y su avance siguen a la vista
 /// aunque la ventana cambie de sección o se cierre.
@@ -119,15 +119,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public string LibraryText => Strings.NavLibrary;
 
     /// <summary>
-    /// El panel de gestión de descargas e instalaciones (<c>Maqueta.html</c>, vistas
-    /// <c>downloads</c>/<c>detail</c>).
+    /// El panel de gestión de descargas e instalaciones.
     /// </summary>
     public DownloadsViewModel Downloads => _downloads;
 
     /// <summary>
     /// Comprueba si hay versión nueva y, según el resultado, va al juego, a la pantalla de actualización
     /// forzada o al inicio de sesión. Intenta restaurar la sesión guardada antes que pedir unas nuevas
-    /// credenciales (RNF-01).
+    /// credenciales.
     /// </summary>
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
@@ -158,7 +157,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     /// <summary>
     /// Recibe lo que empuja la plataforma web por el protocolo <c>plataforma://</c>. Solo propone: nunca
-    /// instala ni cambia de versión hasta que el jugador lo revisa y confirma (RF-09). <c>open</c> es la
+    /// instala ni cambia de versión hasta que el jugador lo revisa y confirma. <c>open</c> es la
     /// excepción que no pide nada: solo resalta el juego si la biblioteca está a la vista.
     /// </summary>
     public void HandleProtocol(ProtocolRequest request)
@@ -187,7 +186,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Without a signed-in session and a matching card, no link leads to a prompt or an action.
         if (card is null || !IsSignedIn)
         {
-            // El juego no está en esta biblioteca: un enlace no autoriza nada (RNF-03).
+            // El juego no está en esta biblioteca: un enlace no autoriza nada.
             Notice = Strings.Format(Strings.NotInLibrary, request.Slug);
             return;
         }
@@ -271,7 +270,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Current = new SettingsViewModel(_settings, _updates, _options, CloseSettings);
     }
 
-    /// <summary>Lleva al explorador de juegos de la sesión, desde el panel de gestión (RF-05).</summary>
+    /// <summary>Lleva al explorador de juegos de la sesión, desde el panel de gestión.</summary>
     [RelayCommand]
     private void ShowLibrary()
     {
@@ -280,8 +279,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Abre el panel de gestión de descargas e instalaciones (<c>Maqueta.html</c>, vistas
-    /// <c>downloads</c>/<c>detail</c>).
+    /// Abre el panel de gestión de descargas e instalaciones.
     /// </summary>
     [RelayCommand]
     private void ShowDownloads()
@@ -300,7 +298,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         ShowLogin();
     }
 
-    /// <summary>Aplica la versión ya descargada y reinicia (RF-08).</summary>
+    /// <summary>Aplica la versión ya descargada y reinicia.</summary>
     [RelayCommand]
     private void ApplyUpdate() => _updates.ApplyAndRestart();
 

@@ -82,8 +82,8 @@ internal static class ProgressText
     {
         // A queued job, a missing progress report, or a zero total all pulse, because none gives a
         // denominator for the fill.
-        bool awaitingOutput = job.State == JobState.Queued || job.Progress is not { BytesTotal: > 0 };
-        if (awaitingOutput)
+        bool noMeasurableTotal = job.State == JobState.Queued || job.Progress is not { BytesTotal: > 0 };
+        if (noMeasurableTotal)
             return true;
 
         // Progress is non-null here because the check above returned for a null value. Building

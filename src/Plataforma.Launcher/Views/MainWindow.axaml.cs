@@ -1,9 +1,4 @@
-using Avalonia.Animation;
 using Avalonia.Controls;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Styling;
-using Plataforma.Launcher.ViewModels;
 
 namespace Plataforma.Launcher.Views;
 
