@@ -3,6 +3,7 @@
 using Plataforma.Contracts.Deletion;
 using Plataforma.Contracts.Revocation;
 using Plataforma.Updates;
+using Plataforma.Updates.Chunking;
 
 var fields = UserDeletionStream.Format(Guid.NewGuid(), DateTimeOffset.UtcNow);
 Console.WriteLine($"{UserDeletionStream.DefaultName}: {string.Join(", ", fields)}");
@@ -16,4 +17,4 @@ Console.WriteLine($"ParseRevokedAt(\"1700000000\") = {RevocationKeys.ParseRevoke
 string uploadId = Guid.NewGuid().ToString("N");
 Console.WriteLine(BuildStorageKeys.UploadManifest("demo-game", uploadId));
 Console.WriteLine(BuildStorageKeys.UploadSignature("demo-game", uploadId));
-Console.WriteLine(BuildStorageKeys.UploadChunk("demo-game", uploadId, new string('a', 64)));
+Console.WriteLine(BuildStorageKeys.UploadChunk("demo-game", uploadId, new string('a', ChunkId.Length)));
