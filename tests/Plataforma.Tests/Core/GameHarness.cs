@@ -49,7 +49,7 @@ internal sealed class GameHarness : IAsyncDisposable
             new UninstallService(registry, processes.IsRunning), processes, registry, options.Games);
     }
 
-    public string Root { get; } = Directory.CreateTempSubdirectory("coregames-").FullName;
+    public string Root { get; } = Directory.CreateTempSubdirectory("games-").FullName;
     public string Folder => Path.Combine(Root, "games", Slug);
     public GameManager Games { get; }
     public GameUpdateService Updates { get; }

@@ -43,7 +43,7 @@ public sealed class LinkTests
     [Fact]
     public async Task Second_instance_forwards_args_to_first()
     {
-        var dir = Directory.CreateTempSubdirectory("corerest-").FullName;
+        var dir = Directory.CreateTempSubdirectory("link-").FullName;
         var name = "plat-test-" + Guid.NewGuid().ToString("N")[..8];
         var received = new TaskCompletionSource<string[]>();
         using (var first = new SingleInstance(name, dir))

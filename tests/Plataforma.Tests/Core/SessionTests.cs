@@ -10,7 +10,7 @@ namespace Plataforma.Tests.Core;
 
 public sealed class SessionTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("corerest-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("session-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
